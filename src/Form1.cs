@@ -1,6 +1,7 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System;
+using System.Configuration;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
@@ -13,6 +14,8 @@ namespace ObdeNix.Browser.UI
 {
     public partial class Form1 : Form
     {
+        private static readonly string PortalUrl = ConfigurationManager.AppSettings["PortalUrl"];
+
         public Form1(string[] args)
         {
             // The first argument, when given, replaces the default pipe name. Further arguments
@@ -90,7 +93,7 @@ namespace ObdeNix.Browser.UI
                                             // .Result blocks this pipe thread until the reply or
                                             // timeout, so requests are handled one at a time, in
                                             // order.
-                                            string result1 = PostApiWithRedirectAsync("https://portal.example", "https://portal.example/api/app/info", input.Substring(2)).Result;
+                                            string result1 = PostApiWithRedirectAsync(PortalUrl, PortalUrl + "/api/app/info", input.Substring(2)).Result;
                                             writer.WriteLine("OK:" + result1);
                                             writer.Flush();
                                         }
@@ -106,7 +109,7 @@ namespace ObdeNix.Browser.UI
                                     case "3:":
                                         try
                                         {
-                                            string result = PostApiWithRedirectAsync("https://portal.example", "https://portal.example/api/license-key/check", input.Substring(2)).Result;
+                                            string result = PostApiWithRedirectAsync(PortalUrl, PortalUrl + "/api/license-key/check", input.Substring(2)).Result;
                                             writer.WriteLine("OK:" + result);
                                             writer.Flush();
                                         }
@@ -120,7 +123,7 @@ namespace ObdeNix.Browser.UI
                                     case "4:":
                                         try
                                         {
-                                            string result2 = PostApiWithRedirectAsync("https://portal.example", "https://portal.example/api/license-key/activation", input.Substring(2)).Result;
+                                            string result2 = PostApiWithRedirectAsync(PortalUrl, PortalUrl + "/api/license-key/activation", input.Substring(2)).Result;
                                             writer.WriteLine("OK:" + result2);
                                             writer.Flush();
                                         }
