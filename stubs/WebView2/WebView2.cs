@@ -65,20 +65,22 @@ namespace Microsoft.Web.WebView2.Core
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
+        // Events are raised on the UI thread through the control: under Mono the synchronization
+        // context stays with the first UI thread of the process.
         public async void Navigate(string uri)
         {
             _owner.Source = new Uri(uri);
             bool isSuccess;
             try
             {
-                using (var response = await Http.GetAsync(uri))
+                using (var response = await Http.GetAsync(uri).ConfigureAwait(false))
                     isSuccess = response.IsSuccessStatusCode;
             }
             catch (Exception)
             {
                 isSuccess = false;
             }
-            _owner.OnNavigationCompleted(isSuccess);
+            _owner.BeginInvoke(new Action(() => _owner.OnNavigationCompleted(isSuccess)));
         }
 
         internal string Execute(string script)
@@ -87,22 +89,29 @@ namespace Microsoft.Web.WebView2.Core
             return json.IsUndefined() ? "null" : json.ToString();
         }
 
-        // Sends a page's fetch and settles its promise on this (the UI) thread.
+        // Sends a page's fetch and settles its promise on the UI thread.
         private async void Send(string url, string method, string contentType, string body, JsValue resolve, JsValue reject)
         {
             var request = new HttpRequestMessage(new HttpMethod(method ?? "GET"), url);
             if (body != null)
                 request.Content = new StringContent(body, Encoding.UTF8, contentType ?? "text/plain");
+            JsValue settle = resolve;
+            string value;
             try
             {
-                using (var response = await Http.SendAsync(request))
-                    _engine.Invoke(resolve, await response.Content.ReadAsStringAsync());
+                using (var response = await Http.SendAsync(request).ConfigureAwait(false))
+                    value = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                _engine.Invoke(reject, ex.InnerException?.Message ?? ex.Message);
+                settle = reject;
+                value = ex.InnerException?.Message ?? ex.Message;
             }
-            _engine.Advanced.ProcessTasks();
+            _owner.BeginInvoke(new Action(() =>
+            {
+                _engine.Invoke(settle, value);
+                _engine.Advanced.ProcessTasks();
+            }));
         }
     }
 
