@@ -25,8 +25,6 @@ namespace Portal
             _listener.BeginGetContext(OnContext, null);
         }
 
-        public void Stop() => _listener.Close();
-
         private void OnContext(IAsyncResult result)
         {
             HttpListenerContext context;
@@ -37,7 +35,7 @@ namespace Portal
             }
             catch (Exception)
             {
-                return; // stopped
+                return;
             }
             var request = context.Request;
             var path = request.Url.AbsolutePath;
