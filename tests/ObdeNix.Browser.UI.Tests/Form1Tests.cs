@@ -53,10 +53,12 @@ namespace ObdeNix.Browser.UI.Tests
         [InlineData("NamedByArgument")]
         public void Start_ServesThePipeAndLogsIt(string pipeName)
         {
-            Start(pipeName);
-            Assert.Equal("OK", Ask("OK"));
             var now = DateTime.Now;
             var log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", $"browser_log_{now.Month}_{now.Year}.txt");
+            if (File.Exists(log))
+                File.Delete(log);
+            Start(pipeName);
+            Assert.Equal("OK", Ask("OK"));
             Assert.Contains("StartServer: " + (pipeName ?? "ObdeNixBrowserUI"), File.ReadAllText(log));
         }
 
