@@ -35,7 +35,7 @@ namespace Portal
             }
             catch (Exception)
             {
-                return;
+                return; // the listener was closed as the process ends
             }
             var request = context.Request;
             var path = request.Url.AbsolutePath;

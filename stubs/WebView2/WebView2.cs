@@ -92,9 +92,9 @@ namespace Microsoft.Web.WebView2.Core
         // Sends a page's fetch and settles its promise on the UI thread.
         private async void Send(string url, string method, string contentType, string body, JsValue resolve, JsValue reject)
         {
-            var request = new HttpRequestMessage(new HttpMethod(method ?? "GET"), url);
+            var request = new HttpRequestMessage(new HttpMethod(method), url);
             if (body != null)
-                request.Content = new StringContent(body, Encoding.UTF8, contentType ?? "text/plain");
+                request.Content = new StringContent(body, Encoding.UTF8, contentType);
             JsValue settle = resolve;
             string value;
             try
