@@ -244,12 +244,15 @@ namespace ObdeNix.Browser.UI
 
             EventHandler<CoreWebView2WebMessageReceivedEventArgs> msgHandler = null;
 
-            // The handler detaches itself, so only the first message after attaching completes the
-            // request. Any message the page posts counts, not only the fetch reply.
+            // The handler detaches itself once its own reply comes. The page tags each reply with
+            // the request's id, so a late reply to an earlier, timed-out request is ignored.
+            string requestId = Guid.NewGuid().ToString("N") + ":";
             msgHandler = (s, e) =>
             {
+                string message = e.TryGetWebMessageAsString();
+                if (!message.StartsWith(requestId)) return;
                 webView21.CoreWebView2.WebMessageReceived -= msgHandler;
-                tcsMessage.TrySetResult(e.TryGetWebMessageAsString());
+                tcsMessage.TrySetResult(message.Substring(requestId.Length));
             };
 
             // The handler is attached before the script runs, so a fast reply cannot be missed.
@@ -278,9 +281,9 @@ namespace ObdeNix.Browser.UI
                 body: JSON.stringify(JSON.parse({ToJsStringLiteral(jsonData)})) 
             }});
             const result = await response.text();
-            window.chrome.webview.postMessage(result);
+            window.chrome.webview.postMessage('{requestId}' + result);
         }} catch (err) {{
-            window.chrome.webview.postMessage('ERROR: ' + err.message);
+            window.chrome.webview.postMessage('{requestId}ERROR: ' + err.message);
         }}
     }})();";
 
@@ -304,7 +307,17 @@ namespace ObdeNix.Browser.UI
 
             if (receivedTask == apiTimeout)
             {
-                webView21.CoreWebView2.WebMessageReceived -= msgHandler;
+                if (InvokeRequired)
+                {
+                    Invoke(new Action(() =>
+                    {
+                        webView21.CoreWebView2.WebMessageReceived -= msgHandler;
+                    }));
+                }
+                else
+                {
+                    webView21.CoreWebView2.WebMessageReceived -= msgHandler;
+                }
                 return "TIMEOUT";
             }
 

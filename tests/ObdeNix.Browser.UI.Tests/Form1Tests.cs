@@ -2,7 +2,10 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.IO.Pipes;
+using System.Net;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -67,6 +70,41 @@ namespace ObdeNix.Browser.UI.Tests
         {
             Start("AppInfo");
             Assert.Equal("OK:{\"path\":\"/api/app/info\",\"received\":{\"app\":\"demo\"}}", Ask("1:{\"app\":\"demo\"}"));
+        }
+
+        [Fact]
+        public void AppInfo_LateReplyToATimedOutRequest_DoesNotAnswerTheNext()
+        {
+            // A listener on the API path holds the first request past Form1's 20 second timeout
+            // and answers it only while the second is waiting.
+            var api = new HttpListener();
+            api.Prefixes.Add(ConfigurationManager.AppSettings["PortalUrl"] + "/api/app/info/");
+            api.Start();
+            try
+            {
+                Start("LateReply");
+                Task.Run(() =>
+                {
+                    var first = api.GetContext();
+                    var second = api.GetContext();
+                    Reply(first, "first");
+                    Thread.Sleep(1000);
+                    Reply(second, "second");
+                });
+                Assert.Equal("OK:TIMEOUT", Ask("1:{}"));
+                Assert.Equal("OK:second", Ask("1:{}"));
+            }
+            finally
+            {
+                api.Close();
+            }
+        }
+
+        private static void Reply(HttpListenerContext context, string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
         }
 
         [Theory]
