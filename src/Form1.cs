@@ -83,7 +83,7 @@ namespace ObdeNix.Browser.UI
 
                                 // Only the prefixes 1:, 3: and 4: get a reply. Any other prefix
                                 // writes nothing back.
-                                string prefix = input.Substring(0, 2);
+                                string prefix = input.Length < 2 ? input : input.Substring(0, 2);
 
                                 switch (prefix)
                                 {
