@@ -213,7 +213,6 @@ namespace ObdeNix.Browser.UI
 
             }
 
-            // Bước 2: Kiểm tra document.readyState
             for (int i = 0; i < 10; i++)
             {
                 string readyState = "";
@@ -239,7 +238,6 @@ namespace ObdeNix.Browser.UI
                 await Task.Delay(500);
             }
 
-            // Bước 3: Gán event WebMessageReceived
             var tcsMessage = new TaskCompletionSource<string>();
 
             EventHandler<CoreWebView2WebMessageReceivedEventArgs> msgHandler = null;
