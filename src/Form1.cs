@@ -102,7 +102,7 @@ namespace ObdeNix.Browser.UI
                                             // Exceptions from .Result arrive wrapped in an
                                             // AggregateException, so the inner message is the
                                             // useful one.
-                                            writer.WriteLine(string.Format("FAIL:") + (ex.InnerException != null ? ex.InnerException.Message : ex.Message));
+                                            writer.WriteLine("FAIL:" + (ex.InnerException != null ? ex.InnerException.Message : ex.Message));
                                             writer.Flush();
                                         }
                                         break;
@@ -115,7 +115,7 @@ namespace ObdeNix.Browser.UI
                                         }
                                         catch (Exception ex)
                                         {
-                                            writer.WriteLine(string.Format("FAIL:") + (ex.InnerException != null ? ex.InnerException.Message : ex.Message));
+                                            writer.WriteLine("FAIL:" + (ex.InnerException != null ? ex.InnerException.Message : ex.Message));
                                             writer.Flush();
                                         }
                                         break;
@@ -129,7 +129,7 @@ namespace ObdeNix.Browser.UI
                                         }
                                         catch (Exception ex)
                                         {
-                                            writer.WriteLine(string.Format("FAIL:") + (ex.InnerException != null ? ex.InnerException.Message : ex.Message));
+                                            writer.WriteLine("FAIL:" + (ex.InnerException != null ? ex.InnerException.Message : ex.Message));
                                             writer.Flush();
                                         }
                                         break;
@@ -224,9 +224,7 @@ namespace ObdeNix.Browser.UI
                 }
                 else
                 {
-                    var resultReady = await webView21.ExecuteScriptAsync("document.readyState");
-
-                    readyState = resultReady;
+                    readyState = await webView21.ExecuteScriptAsync("document.readyState");
                 }
                 // ExecuteScriptAsync returns JSON-encoded results, so the string values arrive
                 // wrapped in quotes.
