@@ -93,8 +93,8 @@ namespace ObdeNix.Browser.UI
                                             // .Result blocks this pipe thread until the reply or
                                             // timeout, so requests are handled one at a time, in
                                             // order.
-                                            string result1 = PostApiWithRedirectAsync(PortalUrl, PortalUrl + "/api/app/info", input.Substring(2)).Result;
-                                            writer.WriteLine("OK:" + result1);
+                                            string result = PostApiWithRedirectAsync(PortalUrl, PortalUrl + "/api/app/info", input.Substring(2)).Result;
+                                            writer.WriteLine("OK:" + result);
                                             writer.Flush();
                                         }
                                         catch (Exception ex)
@@ -123,8 +123,8 @@ namespace ObdeNix.Browser.UI
                                     case "4:":
                                         try
                                         {
-                                            string result2 = PostApiWithRedirectAsync(PortalUrl, PortalUrl + "/api/license-key/activation", input.Substring(2)).Result;
-                                            writer.WriteLine("OK:" + result2);
+                                            string result = PostApiWithRedirectAsync(PortalUrl, PortalUrl + "/api/license-key/activation", input.Substring(2)).Result;
+                                            writer.WriteLine("OK:" + result);
                                             writer.Flush();
                                         }
                                         catch (Exception ex)
