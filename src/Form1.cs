@@ -169,13 +169,13 @@ namespace ObdeNix.Browser.UI
                 {
                     Application.OpenForms[0].Invoke(new MethodInvoker(() =>
                     {
-                        System.Windows.Forms.Application.Exit();
+                        Application.Exit();
                     }));
                 }
             }
             catch (Exception)
             {
-                System.Windows.Forms.Application.Exit();
+                Application.Exit();
             }
         }
         private async Task<string> PostApiWithRedirectAsync(string navigateTo, string apiUrl, string jsonData)
